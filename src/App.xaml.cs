@@ -1,0 +1,12 @@
+namespace YouTubeDownloaderApp
+{
+    public partial class App : Application
+    {
+        public App()
+        {
+            InitializeComponent();
+        }
+
+        protected override Window CreateWindow(IActivationState? activationState) => new Window(new AppShell());
+    }
+}

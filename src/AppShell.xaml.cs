@@ -1,0 +1,10 @@
+namespace YouTubeDownloaderApp
+{
+    public partial class AppShell : Shell
+    {
+        public AppShell()
+        {
+            InitializeComponent();
+        }
+    }
+}
