@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using YouTubeDownloaderApp.Models;
+using YouTubeDownloaderApp.Services;
 
 namespace YouTubeDownloaderApp.Views
 {
@@ -24,8 +25,16 @@ namespace YouTubeDownloaderApp.Views
             try
             {
                 DownloadedFiles.Clear();
+                foreach (var file in new DirectoryInfo(DownloadService.DownloadsFolder).GetFiles().OrderByDescending(f => f.CreationTime))
+                    DownloadedFiles.Add(new DownloadedFileModel { Name = file.Name, CreationTime = file.CreationTime, FilePath = file.FullName });
             }
             catch (Exception) { }
+        }
+
+        private void OnRefreshing(object sender, EventArgs e)
+        {
+            LoadFiles();
+            RefreshControl.IsRefreshing = false;
         }
 
         private async void OnOpenFileClicked(object sender, EventArgs e)
