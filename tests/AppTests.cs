@@ -125,7 +125,8 @@ public class AppTests : IDisposable
         YouTube.BytesPerSecond = 50_000;
         Do("tap 🎬 Video");
         Thread.Sleep(1000);
-        Assert.Contains("[Cancel Download]", Do("tap Cancel Download"));
+        Assert.Contains("[Cancel Download]", _phone.Show().Split(Environment.NewLine));
+        Do("tap Cancel Download");
         Assert.Contains("🛑 Operation canceled.", Do("wait"));
         Assert.Empty(Directory.GetFiles(DownloadService.DownloadsFolder));
     }
