@@ -96,9 +96,10 @@ public class AppTests : IDisposable
     [InlineData("https://youtu.be/bbbbbbbbbbb", "❌ Search failed. Check your link.")]
     public void Search_TellsANonVideoAMissingVideoAndAFailureApart(string link, string status)
     {
-        var shown = Do($"type {link}", "tap SEARCH", "wait");
+        var shown = Do($"type {Link}", "tap SEARCH", "wait", $"type {link}", "tap SEARCH", "wait");
         Assert.Contains(status, shown);
         Assert.DoesNotContain("[🎬 Video]", shown);
+        Assert.False(((MainViewModel)_phone.Tab("Home").BindingContext).DownloadVideoCommand.CanExecute(null));
     }
 
     [Fact]

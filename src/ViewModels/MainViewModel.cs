@@ -126,13 +126,16 @@ public partial class MainViewModel : ObservableObject
             }
             else
             {
+                VideoInfo = null;
                 StatusMessage = "⚠️ Invalid URL or video not found.";
                 IsQualityPickerEnabled = false;
             }
         }
         catch (Exception)
         {
+            VideoInfo = null;
             StatusMessage = "❌ Search failed. Check your link.";
+            IsQualityPickerEnabled = false;
         }
         finally
         {
