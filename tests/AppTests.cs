@@ -66,6 +66,9 @@ public class AppTests : IDisposable
         Assert.Contains("link: ", shown);
         Assert.Contains("Ready to download?", shown);
         Assert.DoesNotContain("✅ Video Ready", shown);
+
+        YouTube.BytesPerSecond = 100;
+        Assert.Contains("🛑 Operation canceled.", Do($"type {Link}", "tap SEARCH", "tap Clear", "wait"));
     }
 
     [Fact]

@@ -131,6 +131,10 @@ public partial class MainViewModel : ObservableObject
                 IsQualityPickerEnabled = false;
             }
         }
+        catch (OperationCanceledException)
+        {
+            StatusMessage = "🛑 Operation canceled.";
+        }
         catch (Exception)
         {
             VideoInfo = null;
