@@ -3,7 +3,7 @@ using YouTubeDownloaderApp.ViewModels;
 
 namespace YouTubeDownloaderApp.Views
 {
-    // Nonšowsya faili tiek ģenerēti no XAML un tāpēc šeit jābūt partial klasei.
+    // Papildu faili tiek ģenerēti no XAML un tāpēc šeit jābūt partial klasei.
     public partial class MainPage : ContentPage
     {
         // Konstruktors saņem gatavu ViewModel.
